@@ -149,7 +149,7 @@ namespace MonsterMetamorphosis
             Run.onRunDestroyGlobal -= OnRunEnded;
             Inventory.onInventoryChangedGlobal -= EssenceConsumption.OnInventoryChanged;
             // harmony stays null if Awake failed before creating it.
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
         }
     }
 

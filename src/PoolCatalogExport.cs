@@ -5,7 +5,7 @@ using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
 using RoR2;
-using RoR2.DccsPool;
+using static RoR2.DccsPool;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -342,7 +342,7 @@ namespace MonsterMetamorphosis
             {
                 GameObject body = BodyCatalog.FindBodyPrefab(name);
                 if (!body || !MonsterCompatibility.IsSupported(body, out string ignored)) continue;
-                ExpansionManagement.ExpansionRequirementComponent requirement = body.GetComponent<ExpansionManagement.ExpansionRequirementComponent>();
+                RoR2.ExpansionManagement.ExpansionRequirementComponent requirement = body.GetComponent<RoR2.ExpansionManagement.ExpansionRequirementComponent>();
                 if (requirement && !Run.instance.IsExpansionEnabledOrWaived(requirement.requiredExpansion)) continue;
                 return body;
             }
