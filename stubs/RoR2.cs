@@ -352,7 +352,6 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildDropTable()
         {
-            availableItems.Clear();
             foreach (ItemDef item in ContentManager.itemDefs)
                 if (item.tier <= ItemTier.Tier3) availableItems.Add(item.itemIndex);
         }
