@@ -23,7 +23,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
@@ -67,6 +67,7 @@ namespace BepInEx.Configuration
     {
         readonly string path;
         readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        string lastSection;
 
         public ConfigFile(string configPath)
         {
@@ -77,7 +78,7 @@ namespace BepInEx.Configuration
             {
                 string line = raw.Trim();
                 int equals = line.IndexOf('=');
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
+                if (line.StartsWith("[") && line.EndsWith("]")) lastSection = section = line.Substring(1, line.Length - 2);
                 else if (!line.StartsWith("#") && equals > 0) saved[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
         }
@@ -95,7 +96,9 @@ namespace BepInEx.Configuration
                 return entry;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.AppendAllText(path, $"[{section}]\n\n## {configDescription.Description}\n# Default value: {Text(defaultValue)}\n{key} = {Text(entry.Value)}\n\n");
+            string header = section == lastSection ? "" : $"[{section}]\n\n";
+            File.AppendAllText(path, header + $"## {configDescription.Description}\n# Default value: {Text(defaultValue)}\n{key} = {Text(entry.Value)}\n\n");
+            lastSection = section;
             saved[section + "." + key] = Text(entry.Value);
             return entry;
         }

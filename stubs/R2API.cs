@@ -69,16 +69,15 @@ namespace R2API
 
     public sealed class CustomItem
     {
-        public CustomItem(ItemDef itemDef, ItemDisplayRule[] itemDisplayRules) { ItemDef = itemDef; ItemDisplayRules = itemDisplayRules; }
+        public CustomItem(ItemDef itemDef, ItemDisplayRule[] itemDisplayRules) { ItemDef = itemDef; }
         public ItemDef ItemDef { get; }
-        public ItemDisplayRule[] ItemDisplayRules { get; }
     }
 }
 
 namespace R2API.Networking
 {
     [Flags]
-    public enum NetworkDestination : byte { Clients = 1, Server = 2 }
+    public enum NetworkDestination : byte { Clients = 1 }
 
     public static class NetworkingAPI
     {
@@ -124,8 +123,8 @@ namespace R2API.Networking.Interfaces
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
+    public enum VersionStrictness { EveryoneNeedSameModVersion = 1 }
 
     /// <summary>Read in a multiplayer handshake; the stand-in has no other peers to check.</summary>
     [AttributeUsage(AttributeTargets.Class)]

@@ -19,14 +19,14 @@ namespace RoR2
     public enum SurvivorIndex { None = -1 }
     public enum ItemIndex { None = -1 }
     public enum ArtifactIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, NoTier }
-    public enum ItemTag { Any, Utility, CannotSteal }
-    public enum SceneType { Stage, Intermission }
+    public enum ItemTier { Tier1, Tier2, Tier3 }
+    public enum ItemTag { Utility, CannotSteal }
+    public enum SceneType { Stage }
     public enum BodyHandlingPresetIndex { Monster }
 
     public static class ColorCatalog
     {
-        public enum ColorIndex { None, LunarItem, LunarItemDark }
+        public enum ColorIndex { LunarItem, LunarItemDark }
     }
 
     public static class RoR2Application
@@ -626,7 +626,7 @@ namespace RoR2
     }
 
     [Flags]
-    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, Engine = 2 }
+    public enum ConVarFlags { ExecuteOnServer = 1, Engine = 2 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ConCommandAttribute : Attribute

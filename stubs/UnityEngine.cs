@@ -310,7 +310,7 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture : Object
     {
@@ -372,10 +372,9 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         public Material(Shader shader) { name = shader.name; }
         public Color color;
-        public void SetTexture(string name, Texture value) => textures[name] = value;
+        public void SetTexture(string name, Texture value) { } // no renderer in the stand-in reads textures
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh; }
