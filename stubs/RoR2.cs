@@ -194,7 +194,7 @@ namespace RoR2
             return z ^ (z >> 31);
         }
 
-        public ulong nextUlong
+        ulong nextUlong
         {
             get
             {

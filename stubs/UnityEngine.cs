@@ -128,7 +128,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>Calls a Unity message (Awake, Update, ...) when the behaviour declares it.</summary>
         internal void Message(string message)
