@@ -421,11 +421,10 @@ namespace RoR2
         void OnDestroy() => instances.Remove(this);
     }
 
+    /// <summary>The stand-in spawns only by prefab, so the config carries nothing it reads.</summary>
     public struct BodyHandlingConfig
     {
-        public BodyIndex bodyIndex;
-        public BodyHandlingPresetIndex preset;
-        public BodyHandlingConfig(BodyIndex bodyIndex, BodyHandlingPresetIndex preset) { this.bodyIndex = bodyIndex; this.preset = preset; }
+        public BodyHandlingConfig(BodyIndex bodyIndex, BodyHandlingPresetIndex preset) { }
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -526,7 +525,6 @@ namespace RoR2
         public SkillFamily skillFamily;
         public SkillDef skillDef;
         public float finalRechargeInterval, rechargeStopwatch;
-        public int stock;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
 
         public void RecalculateValues() => finalRechargeInterval = CalculateFinalRechargeInterval();
@@ -539,14 +537,12 @@ namespace RoR2
             if (skillDef) RechargeBaseSkill(Time.fixedDeltaTime);
         }
 
-        /// <summary>A stock comes back each time the stopwatch passes the interval.</summary>
+        /// <summary>The stopwatch runs up to the interval and starts over.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         void RechargeBaseSkill(float dt)
         {
             rechargeStopwatch += dt;
-            if (rechargeStopwatch < finalRechargeInterval) return;
-            rechargeStopwatch -= finalRechargeInterval;
-            stock++;
+            if (rechargeStopwatch >= finalRechargeInterval) rechargeStopwatch -= finalRechargeInterval;
         }
     }
 
