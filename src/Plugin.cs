@@ -183,7 +183,7 @@ namespace MonsterMetamorphosis
         [ConCommand(commandName = "mm_pool", helpText = "List the active monster pool.")]
         static void Pool(ConCommandArgs args) => Debug.Log(MonsterPoolProvider.Describe());
 
-        [ConCommand(commandName = "mm_essence", flags = ConVarFlags.ExecuteOnServer | ConVarFlags.Engine,
+        [ConCommand(commandName = "mm_essence", flags = ConVarFlags.ExecuteOnServer | ConVarFlags.Engine | ConVarFlags.Cheat,
             helpText = "Give yourself one Unstable Essence (server, cheats required).")]
         static void Essence(ConCommandArgs args)
         {
@@ -191,7 +191,7 @@ namespace MonsterMetamorphosis
                 args.senderMaster.inventory.GiveItemPermanent(ModContent.Essence, 1);
         }
 
-        [ConCommand(commandName = "mm_transform", flags = ConVarFlags.ExecuteOnServer | ConVarFlags.Engine,
+        [ConCommand(commandName = "mm_transform", flags = ConVarFlags.ExecuteOnServer | ConVarFlags.Engine | ConVarFlags.Cheat,
             helpText = "Transform yourself: mm_transform [BodyName], or random current-stage form.")]
         static void Transform(ConCommandArgs args)
         {

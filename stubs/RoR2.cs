@@ -622,7 +622,7 @@ namespace RoR2
     }
 
     [Flags]
-    public enum ConVarFlags { ExecuteOnServer = 1, Engine = 2 }
+    public enum ConVarFlags { ExecuteOnServer = 1, Engine = 2, Cheat = 4 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ConCommandAttribute : Attribute
@@ -642,6 +642,12 @@ namespace RoR2
     /// <summary>Runs a typed line: the first word names a static [ConCommand] method of the game's or a mod's assembly.</summary>
     public static class Console
     {
+        /// <summary>Commands flagged Cheat run only while this is on; off at start.</summary>
+        public static bool cheats;
+
+        [ConCommand(commandName = "cheats", helpText = "Allow cheat commands: cheats 1, or cheats 0.")]
+        static void CCCheats(ConCommandArgs args) => cheats = args.Count > 0 && args.GetArgString(0) == "1";
+
         public static void SubmitCmd(CharacterMaster senderMaster, string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -653,6 +659,8 @@ namespace RoR2
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommandAttribute>()?.commandName == words[0]);
             if (command == null) { Debug.Log("Command \"" + words[0] + "\" not found."); return; }
+            if (command.GetCustomAttribute<ConCommandAttribute>().flags.HasFlag(ConVarFlags.Cheat) && !cheats)
+            { Debug.Log("Command \"" + words[0] + "\" requires cheats."); return; }
             var args = new ConCommandArgs { userArgs = words.Skip(1).ToList(), senderMaster = senderMaster };
             command.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { args }, null);
         }

@@ -29,6 +29,7 @@ namespace Tests
             System.Console.SetOut(Log);
             Host.Load();
             Host.StartRun(artifact);
+            Type("cheats 1");
         }
 
         protected static CharacterBody Body => Host.Player.GetBody();

@@ -148,6 +148,12 @@ namespace Tests
         [Fact]
         public void CommandsPickFromThePoolRefuseBadBodiesAndGiveEssence()
         {
+            Type("cheats 0");
+            Type("mm_essence");
+            Type("mm_transform GolemBody");
+            Assert.Equal(0, Host.Player.inventory.GetItemCountPermanent(ModContent.Essence));
+            Assert.Equal("CommandoBody", BodyName);
+            Type("cheats 1");
             Type("mm_transform");
             Assert.Contains(BodyName, PoolBodies);
             string before = BodyName;
