@@ -77,18 +77,9 @@ namespace MonsterMetamorphosis
     {
         private static void Postfix(GenericSkill __instance, ref float __result)
         {
-            // With a rate of 2, an 8 s interval becomes 4 s. The dt prefix below doubles the
-            // per-tick progress by the same rate.
+            // With a rate of 2, an 8 s interval becomes 4 s. Progress per tick stays real time,
+            // so the skill recharges twice as fast.
             if (SurvivorStats.IsPlayerMonster(__instance.characterBody)) __result /= TuningSettings.RechargeRate(__instance.characterBody);
-        }
-    }
-
-    [HarmonyPatch(typeof(GenericSkill), "RechargeBaseSkill")]
-    internal static class MonsterBaseRechargePatch
-    {
-        private static void Prefix(GenericSkill __instance, ref float dt)
-        {
-            if (SurvivorStats.IsPlayerMonster(__instance.characterBody)) dt *= TuningSettings.RechargeRate(__instance.characterBody);
         }
     }
 }

@@ -110,7 +110,14 @@ namespace Tests
         static void AssertRecharge(float rate)
         {
             foreach (GenericSkill skill in Body.GetComponents<GenericSkill>())
+            {
                 Assert.Equal(skill.skillDef.baseRechargeInterval / rate, skill.finalRechargeInterval, 4);
+                skill.rechargeStopwatch = 0;
+            }
+            // The shorter interval alone makes the skill rate times faster: the stopwatch runs in real time.
+            Step(0.5f);
+            foreach (GenericSkill skill in Body.GetComponents<GenericSkill>())
+                Assert.Equal(0.5, skill.rechargeStopwatch, 0.05);
         }
 
         [Fact]
