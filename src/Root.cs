@@ -176,6 +176,8 @@ namespace MonsterMetamorphosis
                 material.SetTexture("_MainTex", Texture2D.whiteTexture);
                 renderer.sharedMaterial = material;
             }
+            // Inactive renderers report empty bounds, so the root is activated before they are read.
+            root.SetActive(true);
             Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
             // At least one mesh part is required, because the combined bounds start from the first
             // renderer.
@@ -195,7 +197,6 @@ namespace MonsterMetamorphosis
             // model would drift off-centre.
             model.transform.localPosition = turn * model.transform.localPosition;
             root.AddComponent<ModelPanelParameters>().focusPointTransform = model.transform;
-            root.SetActive(true);
             // The template stays active but is parked far below any level so it is never seen.
             root.transform.position = new Vector3(0f, -100000f, 0f);
             Plugin.Log.LogInfo($"Loaded original FBX geometry: {document.meshes.Length} material groups; bounds={bounds.size}");

@@ -380,7 +380,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material sharedMaterial;
-        public Bounds bounds => GetComponent<MeshFilter>().sharedMesh.bounds;
+        /// <summary>Its mesh's bounds; empty while its object is inactive.</summary>
+        public Bounds bounds => gameObject.activeInHierarchy ? GetComponent<MeshFilter>().sharedMesh.bounds : default;
     }
 
     public class MeshRenderer : Renderer { }

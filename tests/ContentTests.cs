@@ -27,6 +27,8 @@ namespace Tests
             Mesh mesh = Assert.Single(ModContent.Essence.pickupModelPrefab.GetComponentsInChildren<MeshFilter>(true)).sharedMesh;
             Assert.Equal("Essence", mesh.name);
             Assert.Equal(5, mesh.vertices.Length);
+            Transform model = ModContent.Essence.pickupModelPrefab.GetComponent<ModelPanelParameters>().focusPointTransform;
+            Assert.Equal(1.6f, model.localScale.y * mesh.bounds.size.y, 3);
             Assert.Equal(ModContent.EssenceColor, PickupCatalog.GetPickupDef(PickupCatalog.FindPickupIndex(ModContent.Essence.itemIndex)).baseColor);
             GameObject golem = BodyCatalog.FindBodyPrefab("GolemBody"), worm = BodyCatalog.FindBodyPrefab("MagmaWormBody");
             Assert.True(golem.GetComponent<Interactor>() && golem.GetComponent<EquipmentSlot>() && golem.GetComponent<CameraTargetParams>());
