@@ -84,7 +84,7 @@ namespace MonsterMetamorphosis
             {
                 pickup.baseColor = EssenceColor;
                 // The dark colour is the essence colour at half brightness.
-                pickup.darkColor = EssenceColor * 0.5f;
+                pickup.darkColor = new Color(EssenceColor.r * 0.5f, EssenceColor.g * 0.5f, EssenceColor.b * 0.5f, EssenceColor.a);
                 pickup.dropletDisplayPrefab = Tier.dropletDisplayPrefab;
             }
             Plugin.Log.LogInfo($"Content ready: artifact={Artifact.artifactIndex}, essence={Essence.itemIndex}, custom tier={Tier.tier}");
