@@ -538,7 +538,6 @@ namespace RoR2
         }
 
         /// <summary>The stopwatch runs up to the interval and starts over.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void RechargeBaseSkill(float dt)
         {
             rechargeStopwatch += dt;
@@ -589,14 +588,10 @@ namespace RoR2
     public class BasicPickupDropTable : ScriptableObject
     {
         public ItemDef[] items;
-        public ItemTag[] bannedItemTags = new ItemTag[0];
 
-        /// <summary>An item passes unless it carries a banned tag.</summary>
-        public bool PassesFilter(PickupIndex pickupIndex)
-        {
-            ItemDef item = ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex ?? ItemIndex.None);
-            return item && !item.tags.Intersect(bannedItemTags).Any();
-        }
+        /// <summary>An item passes when the catalog holds it; the stand-in's tables ban no tags.</summary>
+        public bool PassesFilter(PickupIndex pickupIndex) =>
+            ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex ?? ItemIndex.None);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public UniquePickup GeneratePickupPreReplacement(Xoroshiro128Plus rng) =>
