@@ -84,7 +84,7 @@ internal static class TuningSettings
         Directory.CreateDirectory(DirectoryPath);
         if (!File.Exists(FilePath))
         {
-            var bundled = Path.Combine(MonsterMetamorphosis.ModContent.AssetDirectory, "monster-modifiers.json");
+            var bundled = Path.Combine(ModContent.AssetDirectory, "monster-modifiers.json");
             File.WriteAllText(FilePath, File.Exists(bundled) ? File.ReadAllText(bundled) : Json);
         }
         Load(File.ReadAllText(FilePath));
@@ -226,7 +226,7 @@ internal static class TextSettings
         File.WriteAllText(Path.Combine(TuningSettings.DirectoryPath, "text-defaults.json"), JsonUtility.ToJson(Defaults(), true));
         if (!File.Exists(FilePath))
         {
-            var bundled = Path.Combine(MonsterMetamorphosis.ModContent.AssetDirectory, "localization.json");
+            var bundled = Path.Combine(ModContent.AssetDirectory, "localization.json");
             File.WriteAllText(FilePath, File.Exists(bundled) ? File.ReadAllText(bundled) : JsonUtility.ToJson(Defaults(), true));
         }
         // Defaults are set first so Get and Json are valid even when the file is rejected.
@@ -495,7 +495,7 @@ internal static class EssenceDropController
     }
 }
 
-[HarmonyPatch(typeof(RoR2.Run), "BuildDropTable")]
+[HarmonyPatch(typeof(Run), "BuildDropTable")]
 internal static class EssenceAvailability
 {
     private static void Prefix(Run __instance)

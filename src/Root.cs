@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -220,7 +221,7 @@ namespace MonsterMetamorphosis
         /// up the same.
         /// </summary>
         internal static int Revision = 0;
-        internal static readonly System.Collections.Generic.List<MonsterForm> Forms = new System.Collections.Generic.List<MonsterForm>();
+        internal static readonly List<MonsterForm> Forms = new List<MonsterForm>();
         /// <summary>
         /// -1 means the pool is not ready. Otherwise it holds the stageClearCount it was marked
         /// for.
@@ -307,7 +308,7 @@ namespace MonsterMetamorphosis
 
         internal static string Describe()
         {
-            return "Director forms: " + (Forms.Count == 0 ? "(empty)" : string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Forms, f => $"{f.Prefab.name} [{f.Weight:0.###}]"))));
+            return "Director forms: " + (Forms.Count == 0 ? "(empty)" : string.Join(", ", Forms.Select(f => $"{f.Prefab.name} [{f.Weight:0.###}]").ToArray()));
         }
     }
 
@@ -316,7 +317,7 @@ namespace MonsterMetamorphosis
         /// <summary>
         /// Keyed by baseSceneName. Within a scene, earlier names take priority.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string[]> Registry = new System.Collections.Generic.Dictionary<string, string[]>
+        private static readonly Dictionary<string, string[]> Registry = new Dictionary<string, string[]>
         {
             { "moon2", new[]{"BrotherBody"} },
             { "moon", new[]{"BrotherBody"} },
@@ -354,7 +355,7 @@ namespace MonsterMetamorphosis
 
     internal static class MonsterCompatibility
     {
-        private static readonly System.Collections.Generic.HashSet<string> Reported = new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> Reported = new HashSet<string>();
 
         /// <summary>
         /// The checks run in order: later checks call GetComponent&lt;CharacterBody&gt;() and rely
@@ -369,7 +370,7 @@ namespace MonsterMetamorphosis
             if (prefab.name == "GupBody" || prefab.name == "GeepBody") { reason = "death splits create separate AI masters, not the player's original master"; return false; }
             if (!prefab.GetComponent<CharacterMotor>() && !prefab.GetComponent<RigidbodyMotor>()) { reason = "no native player-compatible movement motor (stationary/segmented body)"; return false; }
             if (prefab.GetComponent<CharacterBody>().baseMoveSpeed <= 0f) { reason = "stationary body has zero native movement speed"; return false; }
-            if (!System.Linq.Enumerable.Any(prefab.GetComponents<GenericSkill>(), s => s.skillFamily && s.skillFamily.variants.Length > 0)) { reason = "no native skill family"; return false; }
+            if (!prefab.GetComponents<GenericSkill>().Any(s => s.skillFamily && s.skillFamily.variants.Length > 0)) { reason = "no native skill family"; return false; }
             return true;
         }
 
@@ -418,9 +419,9 @@ namespace MonsterMetamorphosis
             SkillLocator locator = body.GetComponent<SkillLocator>();
             if (locator)
             {
-                var used = new System.Collections.Generic.HashSet<GenericSkill> { locator.primary, locator.secondary, locator.utility, locator.special };
+                var used = new HashSet<GenericSkill> { locator.primary, locator.secondary, locator.utility, locator.special };
                 // Spare skills fill empty slots in component order.
-                var unassigned = new System.Collections.Generic.Queue<GenericSkill>(System.Linq.Enumerable.Where(body.GetComponents<GenericSkill>(), s => s.skillFamily && s.skillFamily.variants.Length > 0 && !used.Contains(s)));
+                var unassigned = new Queue<GenericSkill>(body.GetComponents<GenericSkill>().Where(s => s.skillFamily && s.skillFamily.variants.Length > 0 && !used.Contains(s)));
                 if (!locator.primary && unassigned.Count > 0) locator.primary = unassigned.Dequeue();
                 if (!locator.secondary && unassigned.Count > 0) locator.secondary = unassigned.Dequeue();
                 if (!locator.utility && unassigned.Count > 0) locator.utility = unassigned.Dequeue();
@@ -451,12 +452,12 @@ namespace MonsterMetamorphosis
         /// Runs before the panel builds its icons, so pool bodies appear alongside the native ones
         /// without duplicates.
         /// </summary>
-        static void Prefix(System.Collections.Generic.List<RoR2.BodyIndex> bodyIndices)
+        static void Prefix(List<BodyIndex> bodyIndices)
         {
             if (!Plugin.ShowHUD.Value || !Run.instance) return;
             foreach (MonsterForm form in MonsterPoolProvider.Forms)
             {
-                RoR2.BodyIndex index = form.Prefab.GetComponent<CharacterBody>().bodyIndex;
+                BodyIndex index = form.Prefab.GetComponent<CharacterBody>().bodyIndex;
                 if (!bodyIndices.Contains(index)) bodyIndices.Add(index);
             }
         }
@@ -475,12 +476,12 @@ namespace MonsterMetamorphosis
             nextUpdate = Time.unscaledTime + 1f;
             MonsterPoolProvider.Refresh();
             AccessTools.Method(typeof(RoR2.UI.EnemyInfoPanel), "RefreshHUD").Invoke(null, new object[] { hud });
-            Panel = RoR2.InstanceTracker.GetInstancesList<RoR2.UI.EnemyInfoPanel>().FirstOrDefault(p => (RoR2.UI.HUD)AccessTools.Field(typeof(RoR2.UI.EnemyInfoPanel), "hud").GetValue(p) == hud);
+            Panel = InstanceTracker.GetInstancesList<RoR2.UI.EnemyInfoPanel>().FirstOrDefault(p => (RoR2.UI.HUD)AccessTools.Field(typeof(RoR2.UI.EnemyInfoPanel), "hud").GetValue(p) == hud);
             if (!Panel || !Panel.monsterBodiesContainer.activeInHierarchy) return;
             if (Plugin.ShowHUD.Value)
                 foreach (RoR2.UI.LanguageTextMeshController label in Panel.monsterBodiesContainer.GetComponentsInChildren<RoR2.UI.LanguageTextMeshController>(true))
                     label.token = "MM_MONSTERS";
-            RoR2.BodyIndex[] indices = (RoR2.BodyIndex[])AccessTools.Field(typeof(RoR2.UI.EnemyInfoPanel), "currentMonsterBodyIndices").GetValue(Panel);
+            BodyIndex[] indices = (BodyIndex[])AccessTools.Field(typeof(RoR2.UI.EnemyInfoPanel), "currentMonsterBodyIndices").GetValue(Panel);
             var allocator = (RoR2.UI.UIElementAllocator<RawImage>)AccessTools.Field(typeof(RoR2.UI.EnemyInfoPanel), "monsterBodyIconAllocator").GetValue(Panel);
             // Each displayed index is assumed to have a matching allocator element.
             for (int i = 0; i < indices.Length; i++)
@@ -500,7 +501,7 @@ namespace MonsterMetamorphosis
     {
         private int stage;
         private string scene;
-        private readonly System.Collections.Generic.List<MonsterForm> forms = new System.Collections.Generic.List<MonsterForm>();
+        private readonly List<MonsterForm> forms = new List<MonsterForm>();
 
         internal static void Broadcast()
         {
@@ -534,7 +535,7 @@ namespace MonsterMetamorphosis
             ushort count = reader.ReadUInt16();
             for (int i = 0; i < count; i++)
             {
-                GameObject prefab = BodyCatalog.GetBodyPrefab((RoR2.BodyIndex)reader.ReadInt32());
+                GameObject prefab = BodyCatalog.GetBodyPrefab((BodyIndex)reader.ReadInt32());
                 float weight = reader.ReadSingle();
                 // Unknown body indices and non-positive weights are dropped, so the client pool
                 // can be shorter than the count sent.
