@@ -58,7 +58,7 @@ namespace MonsterMetamorphosis
         internal static bool Apply(CharacterBody body)
         {
             if (!IsPlayerMonster(body)) return false; Capture(body.master);
-            object[] source; if (!Originals.TryGetValue(body.master, out source)) return false;
+            if (!Originals.TryGetValue(body.master, out object[] source)) return false;
             // This runs as a RecalculateStats prefix, so the derived stats are computed from the
             // restored base values. Tuning is then applied on top.
             for (int i = 0; i < Fields.Length; i++) Fields[i].SetValue(body, source[i]);

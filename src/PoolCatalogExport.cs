@@ -9,7 +9,6 @@ using static RoR2.DccsPool;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
 using System.IO;
 
@@ -71,10 +70,9 @@ namespace MonsterMetamorphosis
             var warnings = new List<string>();
             foreach (var location in Locations(typeof(DccsPool)).Values)
             {
-                AsyncOperationHandle<DccsPool> handle;
                 try
                 {
-                    handle = Addressables.LoadAssetAsync<DccsPool>(location);
+                    var handle = Addressables.LoadAssetAsync<DccsPool>(location);
                     DccsPool pool = handle.WaitForCompletion();
                     if (pool && pool.poolCategories != null)
                         foreach (var category in pool.poolCategories)
@@ -106,8 +104,7 @@ namespace MonsterMetamorphosis
             }
 
             var doc = new PoolCatalogDocument { game = RoR2Application.GetBuildId(), exportedUtc = DateTime.UtcNow.ToString("o"), cards = cards.ToArray(), warnings = warnings.ToArray(), bodies = BodyCatalog.allBodyPrefabs.Select(p => {
-            string reason;
-            bool ok = MonsterCompatibility.IsSupported(p, out reason);
+            bool ok = MonsterCompatibility.IsSupported(p, out string reason);
             return new BodyCatalogRow { body = p.name, name = Util.GetBestBodyName(p), playable = ok, reason = reason ?? "",
                 storyBoss = SpecialBossRegistry.IsStoryBoss(p.name),
                 survivor = SurvivorCatalog.GetSurvivorDef(SurvivorCatalog.GetSurvivorIndexFromBodyIndex(p.GetComponent<CharacterBody>().bodyIndex)) };
@@ -161,8 +158,7 @@ namespace MonsterMetamorphosis
                     // Cards that are not character spawn cards, or whose master has no body
                     // prefab, produce no row.
                     if (!master || !master.bodyPrefab) continue;
-                    string reason;
-                    bool ok = MonsterCompatibility.IsSupported(master.bodyPrefab, out reason);
+                    bool ok = MonsterCompatibility.IsSupported(master.bodyPrefab, out string reason);
                     var cardCondition = condition;
                     // The master prefab's expansion requirement is used first. The body's is used
                     // only when the master has none.
