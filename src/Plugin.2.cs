@@ -423,9 +423,9 @@ internal static class EssenceConsumption
     {
         // Pending is copied and cleared first. Inventories re-added during this loop wait until
         // the next Tick, so at most one essence per inventory is used per Tick.
-        var items = new List<Inventory>(Pending);
+        var inventories = new List<Inventory>(Pending);
         Pending.Clear();
-        foreach (var inventory in items)
+        foreach (var inventory in inventories)
         {
             if (!inventory || inventory.GetItemCountPermanent(ModContent.Essence) <= 0) continue;
             var master = inventory.GetComponent<CharacterMaster>();

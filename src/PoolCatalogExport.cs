@@ -162,9 +162,9 @@ namespace MonsterMetamorphosis
                     var cardCondition = condition;
                     // The master prefab's expansion requirement is used first. The body's is used
                     // only when the master has none.
-                    var bodyRequirement = card.prefab.GetComponent<ExpansionRequirementComponent>() ?? master.bodyPrefab.GetComponent<ExpansionRequirementComponent>();
-                    if (bodyRequirement && bodyRequirement.requiredExpansion)
-                        cardCondition += "; body DLC: " + bodyRequirement.requiredExpansion.name;
+                    var requirement = card.prefab.GetComponent<ExpansionRequirementComponent>() ?? master.bodyPrefab.GetComponent<ExpansionRequirementComponent>();
+                    if (requirement && requirement.requiredExpansion)
+                        cardCondition += "; body DLC: " + requirement.requiredExpansion.name;
                     var availability = card.prefab.GetComponents<IDirectorAvailability>();
                     if (availability.Length > 0) cardCondition += "; dynamic availability: " + string.Join(", ", availability.Select(a => a.GetType().Name).ToArray());
                     rows.Add(new PoolCatalogRow {

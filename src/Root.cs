@@ -396,10 +396,10 @@ namespace MonsterMetamorphosis
                 if (!prefab.GetComponent<EquipmentSlot>()) prefab.AddComponent<EquipmentSlot>();
                 if (!prefab.GetComponent<CameraTargetParams>())
                 {
-                    CameraTargetParams child = prefab.AddComponent<CameraTargetParams>();
+                    CameraTargetParams camera = prefab.AddComponent<CameraTargetParams>();
                     // Bodies without camera settings borrow Commando's when that body exists.
                     // Otherwise they keep the defaults.
-                    if (commandoCamera) child.cameraParams = commandoCamera.cameraParams;
+                    if (commandoCamera) camera.cameraParams = commandoCamera.cameraParams;
                 }
                 adapted++;
             }
