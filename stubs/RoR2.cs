@@ -477,7 +477,7 @@ namespace RoR2
         public CharacterMaster master;
         public float radius = 1;
         public bool hideCrosshair;
-        public float level = 1, maxHealth;
+        public float maxHealth;
         public float baseMaxHealth, baseRegen, baseMaxShield, baseMoveSpeed, baseAcceleration, baseJumpPower, baseDamage,
             baseAttackSpeed, baseCrit, baseArmor, baseVisionDistance, sprintingSpeedMultiplier, levelMaxHealth, levelRegen,
             levelMaxShield, levelMoveSpeed, levelJumpPower, levelDamage, levelAttackSpeed, levelCrit, levelArmor;
@@ -487,7 +487,7 @@ namespace RoR2
         public Vector3 footPosition => transform.position;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RecalculateStats() => maxHealth = baseMaxHealth + levelMaxHealth * (level - 1);
+        public void RecalculateStats() => maxHealth = baseMaxHealth; // the stand-in's bodies stay at level 1
 
         /// <summary>The body's start: stats, full health, skill values, then onBodyStartGlobal.</summary>
         internal void Begin()
